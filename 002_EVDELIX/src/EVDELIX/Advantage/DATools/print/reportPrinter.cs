@@ -1,0 +1,466 @@
+using System;
+using System.Drawing;
+using System.Drawing.Printing;
+using System.Windows.Forms;
+
+namespace EVDELIX.Advantage.DATools.print
+{ 
+    public class reportPrinter
+    {
+        private struct DIM { public int curX, curY, maxX, maxY, footer; };
+        private struct TABLE { 
+            public Pen TableBorder; 
+            public Brush HeaderFill; 
+            public Brush DataFill; 
+            public Boolean evenOdd;
+            public int Cols;
+            public int ColsWidth;
+            public String [] text;
+        };
+
+        private DIM dimensions = new DIM();
+        public MARGIN m = new MARGIN(0f,0f,0f,0f);
+        private RFONT title;
+        private RFONT footer;
+        private RFONT regular;
+
+        private TABLE table = new TABLE();
+
+
+        private RFONT title1;
+        private RFONT title2;
+
+        public Graphics g;
+        private Boolean useF;
+
+        public int pageNumber;
+        private Boolean TableEven;
+
+        public Boolean NewPage;
+
+        public void initSize(int y, int x)
+        {
+
+            dimensions.maxX = x;
+            dimensions.maxY = y;
+            dimensions.curX = 0;
+            dimensions.curY = 0;
+            // Keeps the footer reservation across calls once useFooter has run, so only the page
+            // size and cursor reset.
+            if (!useF)
+                dimensions.footer = 0;
+        }
+
+        public void initFonts(String fontName, float baseSize)
+        {
+            regular = new RFONT(new Font(fontName, baseSize, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0))));
+            footer = new RFONT(new Font(fontName, baseSize-2, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0))));
+            title = new RFONT(new Font(fontName, baseSize+15, FontStyle.Bold, GraphicsUnit.Point, ((byte)(0))));
+            title1 = new RFONT(new Font(fontName, baseSize + 8, FontStyle.Bold, GraphicsUnit.Point, ((byte)(0))));
+            title2 = new RFONT(new Font(fontName, baseSize + 8, FontStyle.Underline, GraphicsUnit.Point, ((byte)(0))));
+        }
+
+        public void initPadding(int r, int f, int t, int t1, int t2) 
+        {
+            regular.paddingTB = r;
+            footer.paddingTB = f;
+            title.paddingTB = t;
+            title1.paddingTB = t1;
+            title2.paddingTB = t2;
+        }
+
+        public void initFontColors(System.Drawing.Brush r, System.Drawing.Brush f, System.Drawing.Brush t, System.Drawing.Brush t1, System.Drawing.Brush t2)
+        {
+            regular.b = r;
+            footer.b =  f;
+            title.b =  t;
+            title1.b =  t1;
+            title2.b =  t2;
+        }
+
+        public void newRow()
+        {
+            dimensions.curY = (int)m.top;
+        }
+        public void newPage()
+        {
+            dimensions.curX = (int)m.left;
+            dimensions.curY = (int)m.top;
+            pageNumber++;
+        }
+        public void finalizeDocument()
+        {
+            // Moves the cursor to the top of the footer band so the separator line sits just above
+            // the reserved footer height.
+            dimensions.curY = dimensions.maxY - dimensions.footer - (int)m.bot;
+            drawFooter();
+        }
+        public void useFooter()
+        {
+            // Reserves one footer-font line plus 25 units; drawFooter spends 10 of those on the
+            // gap below the separator line.
+            dimensions.footer = (int)g.MeasureString("AAA", footer.f).Height + 25;    
+            useF = true;
+        }
+
+        public Boolean drawTitle(String text)
+        {
+            dimensions.curX = (int)m.left;
+            // Line height times the estimated line count, measured from the current cursor,
+            // decides whether the title fits on the page.
+            int needed = calculateTextHeight(text, title.f) * rowsNeeded(text, title.f);
+            if (needsNewPage(needed))
+                return false;
+
+            drawStringML(text, title.f);
+            dimensions.curY += (int)g.MeasureString(text, title.f).Height;
+            dimensions.curX = (int)m.left;
+            return true;
+        }
+
+        public Boolean drawTitle1(String text)
+        {
+            dimensions.curX = (int)m.left;
+            int needed = calculateTextHeight(text, title1.f) * rowsNeeded(text, title1.f);
+            if (needsNewPage(needed))
+                return false;
+
+            drawStringML(text, title1.f);
+            dimensions.curY += (int)g.MeasureString(text, title1.f).Height;
+            dimensions.curX = (int)m.left;
+            return true;
+        }
+        public Boolean drawTitle2(String text)
+        {
+            dimensions.curX = (int)m.left;
+            int needed = calculateTextHeight(text, title2.f) * rowsNeeded(text, title2.f);
+            if (needsNewPage(needed))
+                return false;
+
+            drawStringML(text, title2.f);
+            dimensions.curY += (int)g.MeasureString(text, title2.f).Height;
+            dimensions.curX = (int)m.left;
+            return true;
+        }
+        public void StringTab()
+        {
+            dimensions.curX += (int)g.MeasureString("\t", regular.f).Width;
+        }
+
+        public void StringNewline()
+        {
+            dimensions.curX = (int)m.left;
+            dimensions.curY += (int)g.MeasureString("AAA", regular.f).Height;
+        }
+
+        public Boolean drawString(String text, FontStyle f) 
+        {
+            Font F = regular.f;
+            F = new Font(regular.f.FontFamily, regular.f.Size, f, GraphicsUnit.Point, ((byte)(0)));
+            int needed = calculateTextHeight(text, F) * rowsNeeded(text, F);
+            if (needsNewPage(needed))
+                return false;
+            TableEven = false;
+            drawStringML(text, F);
+            return true;
+        }
+
+        public Boolean initTable(Pen border, Brush fillTitle, Brush fillData, Boolean evenOdd, String [] text)
+        {
+            table.TableBorder = border;
+            table.HeaderFill = fillTitle;
+            table.DataFill = fillData;
+            table.evenOdd = evenOdd;
+            table.Cols = text.Length;
+            // Integer division happens before Math.Floor, so the result is already truncated; an
+            // empty header array divides by zero here.
+            table.ColsWidth = (int)(Math.Floor((double)((dimensions.maxX - m.left - m.right) / table.Cols)));
+            table.text = text;
+            return drawTableCols();
+        }
+
+        public Boolean drawTableCols()
+        {
+            Font F = regular.f;
+            F = new Font(regular.f.FontFamily, regular.f.Size, FontStyle.Bold, GraphicsUnit.Point, ((byte)(0)));
+            int mx = 0, x;
+            foreach (String s in table.text)
+            {
+                SizeF sf = g.MeasureString(s, F);
+                // Estimated wrapped line count for one cell: text width plus 6 units of padding
+                // over the column width, rounded up, e.g. width 250 in 120-wide columns gives
+                // ceil(256/120) = 3 lines.
+                x = ((int)Math.Ceiling((double)(sf.Width + 6) / table.ColsWidth));
+                if (x > mx) mx = x;
+            }
+            // Row height covers the tallest cell's lines plus 6 units of padding, e.g. 3 lines of
+            // 14 units gives 48.
+            int needed = mx * (int)(g.MeasureString("AAA", F).Height) + 6;
+            
+
+            if (needsNewPage(needed))
+            {
+                TableEven = false;
+                return false;
+            }
+            drawRowSub(table.text, F, table.HeaderFill, true, needed);
+            return true;
+        }
+        private void drawRowSub(String [] text, Font f, Brush b, Boolean even, int needed)
+        {
+            dimensions.curX = (int)m.left;
+            for (int i = 0; i < table.Cols; i++)
+            {
+                if (i != 0)
+                {
+                    dimensions.curX += table.ColsWidth;
+                }
+                g.DrawRectangle(table.TableBorder, new Rectangle(dimensions.curX, dimensions.curY, table.ColsWidth, needed));
+                if (even)
+                    g.FillRectangle(table.HeaderFill, new Rectangle(dimensions.curX + 1, dimensions.curY + 1, table.ColsWidth - 2, needed - 2));
+
+                String [] x = text[i].Split(' ');
+                int xw = dimensions.curY + 5;
+                String xT = "";
+                String xT1;
+                foreach (String b1 in x)
+                {
+                    xT1 = xT + b1 + " ";
+                    SizeF sf1 = g.MeasureString(xT1, f);
+                    // Wraps before a word would reach the column width less 3 units of padding on
+                    // each side; a single word wider than the cell still goes out on one line and
+                    // can overflow the border.
+                    if ((int)(sf1.Width) >= table.ColsWidth - 6)
+                    {
+                        // Header and data text both use the regular brush; only the fill brush
+                        // varies.
+                        g.DrawString(xT, f, regular.b, new Point(dimensions.curX+3, xw));
+                        xw += (int)g.MeasureString(xT, f).Height;
+                        xT = "";
+                    }
+                    xT = xT + b1 + " ";
+                }
+                if (xT != "")
+                {
+                    g.DrawString(xT, f, regular.b, new Point(dimensions.curX+3, xw));
+                }
+ 
+            }
+            dimensions.curX = (int)m.left;
+            dimensions.curY += needed;
+        }
+        public Boolean drawRow(String[] text, FontStyle f)
+        {
+            
+
+            // After a row overflowed onto a new page, the header is repeated before the next row
+            // so each page starts with column titles.
+            if (NewPage)
+            {
+                NewPage = false;
+                drawTableCols();
+            }
+            Font F = regular.f;
+            F = new Font(regular.f.FontFamily, regular.f.Size, f, GraphicsUnit.Point, ((byte)(0)));
+            int mx = 0, x;
+            foreach (String s in text)
+            {
+                SizeF sf = g.MeasureString(s, F);
+                x = ((int)Math.Ceiling((double)(sf.Width + 6) / table.ColsWidth));
+                if (x > mx) mx = x;
+            }
+            int needed = mx *  (int)(g.MeasureString("AAA", F).Height) + 6;
+
+            if (needsNewPage(needed))
+            {
+                TableEven = false;
+                NewPage = true;
+                return false;
+            }
+            drawRowSub(text, F, regular.b, TableEven, needed);
+            // Alternates the banding flag so every other data row gets the fill; drawString and a
+            // page break reset it to false.
+            TableEven = (TableEven == true ? false : true);
+            return true;
+        }
+
+        
+        
+        private void drawStringML(String t, Font f)
+        {
+            String[] text = t.Split(' ');
+            String Ttext = "";
+            String TtextW = "";
+            foreach (String g1 in text)
+            {
+                TtextW = Ttext + g1 + " ";
+                // Wraps when the accumulated words plus the next one would pass the right margin,
+                // measured from the current x position.
+                if ((dimensions.curX + (int)g.MeasureString(TtextW, f).Width) > (dimensions.maxX - m.right))
+                {
+                    g.DrawString(Ttext, f, regular.b, new Point(dimensions.curX, dimensions.curY));
+                    Ttext = "";
+                    dimensions.curX = (int)m.left;
+                    // Advances by the height of the word that caused the break, which matches the
+                    // line height for a single font.
+                    dimensions.curY += (int)g.MeasureString(g1, f).Height;
+                }
+                Ttext = Ttext + g1 + " ";
+            }
+            if (Ttext != "")
+            {
+                g.DrawString(Ttext, f, regular.b, new Point(dimensions.curX, dimensions.curY));
+                // Leaves the cursor after the last fragment on the same line so following text can
+                // continue inline.
+                dimensions.curX += (int)g.MeasureString(Ttext, f).Width;
+            }
+        }
+
+        private int rowsNeeded(String t, Font f)
+        {
+            int rows = 1;
+            String[] text = t.Split(' ');
+            int sz = 0;
+            int cX = dimensions.curX;
+            int cY = dimensions.curY;
+            foreach (String g1 in text)
+            {
+                SizeF sf = g.MeasureString(g1, f);
+                sz = (int)sf.Width;
+                cX += sz;
+                // Estimate only: word widths are summed without spaces, so it can give fewer rows
+                // than drawStringML actually draws.
+                if (cX > (dimensions.maxX - m.right))
+                {
+                    cX = (int)m.left;
+                    cY += (int)g.MeasureString(g1, f).Height;
+                    rows++;
+                }
+            }
+
+            return rows;
+        }
+        public Boolean drawImage(Bitmap img)
+        {
+            dimensions.curX = (int)m.left;
+            int x, y;
+            // Scales the image down to the printable width but never scales it up.
+            x = img.Size.Width <= (dimensions.maxX - (int)m.left - (int)m.right) ? img.Size.Width : (dimensions.maxX - (int)m.left - (int)m.right);
+            // Limits height to the printable area above the footer, taking one unit less so
+            // needsNewPage on an empty page still lets it fit.
+            y = img.Size.Height <= (dimensions.maxY - (int)m.top - (int)m.bot- dimensions.footer) ? img.Size.Height : (dimensions.maxY - (int)m.top - (int)m.bot - dimensions.footer - 1);
+            // While NewPage is already set, the image is drawn even if it overflows, which keeps a
+            // too-tall image from causing page breaks forever.
+            if (needsNewPage(y) && !NewPage)
+            {
+                NewPage = true;
+                return false;
+            }
+            g.DrawImage(img, dimensions.curX, dimensions.curY, x, y);
+            dimensions.curY += y;
+            return true;
+                
+        }
+        public Boolean drawHTMLImage(System.Windows.Forms.WebBrowser b)
+        {
+            Rectangle bounds = new Rectangle();
+            Rectangle scroll = b.Document.Body.ScrollRectangle;
+            Rectangle screen = Screen.PrimaryScreen.Bounds;
+
+            bounds.Location = new Point(0, 0);
+            bounds.Size = new Size((int)(dimensions.maxX - m.left - m.right), (int)(dimensions.maxY - m.top - m.bot));
+            // The browser is sized 20 units below the printable area before being rendered into a
+            // bitmap of the full area.
+            b.Width = bounds.Width - 20;
+            b.Height = bounds.Height - 20;
+
+            Rectangle r = bounds;
+            Bitmap bitmap = new Bitmap(r.Width, r.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            IViewObject z = b.Document.DomDocument as IViewObject;
+            Graphics gs = Graphics.FromImage(bitmap);
+            try
+            {
+                IntPtr hdc = gs.GetHdc();
+                // Renders the loaded document straight into the bitmap's device context; the DC
+                // must be released before the Graphics is disposed.
+                z.Draw(1, -1, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero,
+                    hdc, ref r, ref bounds, IntPtr.Zero, 0);
+                gs.ReleaseHdc(hdc);
+
+            }
+
+            finally
+            {
+                if (gs != null)
+                    gs.Dispose();
+            }
+
+            return drawImage(bitmap);
+        }
+
+        private void drawFooter()
+        {
+            g.DrawLine(Pens.DarkGray, new Point((int)m.left, dimensions.curY), new Point(dimensions.maxX - (int)m.right, dimensions.curY));
+            dimensions.curY += 10;
+            String s = "Page " + Convert.ToString(pageNumber);
+            int x = dimensions.maxX - (int)g.MeasureString(s, footer.f).Width - 20 - (int)m.right;
+            g.DrawString(s, footer.f, footer.b, new Point(x, dimensions.curY));
+        }
+
+        private int calculateTextHeight(String s, Font f)
+        {
+            return (int)g.MeasureString(s, f).Height;
+        }
+        private Boolean needsNewPage(int neededHeight)
+        {
+            // Overflow check against the printable bottom edge minus any reserved footer; on
+            // overflow the footer is drawn at once, so callers must start a new page after a false
+            // return.
+            Boolean x = ((dimensions.curY + neededHeight) > ((dimensions.maxY - m.bot) - dimensions.footer));
+            if (x)
+                finalizeDocument();
+            return x;
+        }
+
+    }
+
+
+    public class RFONT
+    {
+        public Font f;
+        public Brush b;
+        public int paddingTB;
+
+
+        public RFONT(Font fe)
+        {
+            f = fe;
+        }
+
+    }
+    public class DSTACK
+    {
+        public String command;
+        public object[] args;
+        public DSTACK(String c, object[] a)
+        {
+            command = c;
+            args = a;
+        }
+    }
+
+    public class MARGIN
+    {
+        public float top;
+        public float bot;
+        public float left;
+        public float right;
+        public MARGIN(float t, float b, float l, float r)
+        {
+            top = t;
+            bot = b;
+            left = l;
+            right = r;
+        }
+    }
+}
