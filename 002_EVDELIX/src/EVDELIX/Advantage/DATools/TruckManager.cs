@@ -43,9 +43,10 @@ namespace EVDELIX.Advantage.DATools
         public void Clear()
         {
             // The keys are copied first because assigning to a dictionary while enumerating its
-            // Keys throws. The keys are kept and only the values are reset to zero.
+            // Keys throws. The keys are kept and only the values, with Points, are reset to zero.
             foreach (string key in SummaryMain.Keys.ToList())
                 SummaryMain[key] = 0.0;
+            Points = 0;
         }
      }  
 
@@ -316,6 +317,9 @@ namespace EVDELIX.Advantage.DATools
 
                         // Add throws if the workspace holds the same uid twice.
                         trucks.Add(truck.uid, truck);
+                        // As after an import, the cache file mirrors the truck.
+                        if (useCache)
+                            writeCache(truck, getCachePath(truck.uid));
                         ContainerAdd(truck.description);
 
                         LastLoadedTruck = truck.description;
@@ -359,28 +363,13 @@ namespace EVDELIX.Advantage.DATools
                         // A cached truck holds only part of its data in memory, so it is reloaded
                         // from its cache file before serializing. Otherwise the workspace would
                         // miss its records.
-                        if (truck.Cached)
+                        // A missing cache file aborts the whole save, leaving a partly written
+                        // workspace file behind.
+                        if (truck.Cached && !readCache(truck))
                         {
-                            string cacheFile = getCachePath(truck.uid);
-                            // A missing cache file aborts the whole save, leaving a partly written
-                            // workspace file behind.
-                            if (cacheFile == null || !File.Exists(cacheFile))
-                            {
-                                StatusMessage("Method=TruckManager::SaveWorkspace, Message=No Cache File, Type=Error");
-                                ActionUpdate(0.0, true);
-                                return;
-                            }
-
-                            using (var tfs = new FileStream(cacheFile, FileMode.Open, FileAccess.Read))
-                            {
-                                BinaryReader br = new BinaryReader(tfs);
-
-                                truck.Deserialize(ref br);
-
-                                br.Close();
-                                br.Dispose();
-                                tfs.Close();
-                            }
+                            StatusMessage("Method=TruckManager::SaveWorkspace, Message=No Cache File, Type=Error");
+                            ActionUpdate(0.0, true);
+                            return;
                         }
 
                         truck.Serialize(ref bw);
@@ -530,6 +519,10 @@ namespace EVDELIX.Advantage.DATools
                 }
                 else
                 {
+                    // A truck switched to its cache is read back first, so the new file joins
+                    // its points.
+                    if (trucks[uid].Cached)
+                        readCache(trucks[uid]);
                     trucks[uid].AppendData(filename, lines);
                 }
                 LastLoadedTruck = trucks[uid].description;
@@ -537,20 +530,7 @@ namespace EVDELIX.Advantage.DATools
                 // The cache file is rewritten in full after every import, so it always mirrors the
                 // truck's current data.
                 if (useCache)
-                {
-                    using (var fs = new FileStream(cachePath, FileMode.Create, FileAccess.ReadWrite))
-                    {
-
-                        BinaryWriter bw = new BinaryWriter(fs);
-                        
-                        trucks[uid].Serialize(ref bw);
-
-                        bw.Close();
-                        bw.Dispose();
-
-                        fs.Close();
-                    }
-                }
+                    writeCache(trucks[uid], cachePath);
                 StatusMessage("Method=TruckManager::FileAdd, Message=File successfully imported for truck " + uid + ", Type=Notice");
 
                 mc = null;
@@ -598,6 +578,7 @@ namespace EVDELIX.Advantage.DATools
         {
             trucks.Clear();
             container.Items.Clear();
+            googleMap.ClearMap();
             activeUID = "-1";
             Summary.Clear();
             StatusMessage("Method=TruckManager::ClearAll, Message=Workspace Cleared, Type=Notice");
@@ -697,27 +678,12 @@ namespace EVDELIX.Advantage.DATools
             {
 
                 // A cached truck is reloaded from disk before drawing. If the file is missing, the
-                // worker returns without signalling completion.
-                if (useCache && trucks[uid].Cached)
+                // worker reports done without drawing.
+                if (useCache && trucks[uid].Cached && !readCache(trucks[uid]))
                 {
-                    string cacheFile = getCachePath(uid);
-                    if (cacheFile == null || !File.Exists(cacheFile))
-                    {
-                        StatusMessage("Method=TruckManager::ChangeView, Message=No Cache File, Type=Error");
-                        return;
-                    }
-
-                    using (var fs = new FileStream(cacheFile, FileMode.Open, FileAccess.Read))
-                    {
-                        BinaryReader br = new BinaryReader(fs);
-
-                        trucks[uid].Deserialize(ref br);
-
-                        br.Close();
-                        br.Dispose();
-                        fs.Close();
-                    }
-
+                    StatusMessage("Method=TruckManager::ChangeView, Message=No Cache File, Type=Error");
+                    ActionUpdate(0.0, true);
+                    return;
                 }
 
                 // The previously active truck is pushed back to its cache only when the selection
@@ -755,6 +721,33 @@ namespace EVDELIX.Advantage.DATools
             string datetime = timeStamp.Substring(4, 2) + "/" + timeStamp.Substring(6, 2) + "/" + timeStamp.Substring(0, 4) + " " + timeStamp.Substring(8, 2) + ":" + timeStamp.Substring(10, 2);
 
             return Convert.ToDateTime(datetime);
+        }
+
+        // Reads a truck back from its cache file; false when there is none.
+        private bool readCache(TruckDataSet truck)
+        {
+            string cacheFile = getCachePath(truck.uid);
+            if (cacheFile == null || !File.Exists(cacheFile))
+                return false;
+
+            using (var fs = new FileStream(cacheFile, FileMode.Open, FileAccess.Read))
+            {
+                BinaryReader br = new BinaryReader(fs);
+                truck.Deserialize(ref br);
+                br.Close();
+            }
+            return true;
+        }
+
+        // Rewrites a truck's cache file in full, so it mirrors the truck's current data.
+        private void writeCache(TruckDataSet truck, string cachePath)
+        {
+            using (var fs = new FileStream(cachePath, FileMode.Create, FileAccess.ReadWrite))
+            {
+                BinaryWriter bw = new BinaryWriter(fs);
+                truck.Serialize(ref bw);
+                bw.Close();
+            }
         }
 
         private static string getCachePath(string uid)

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Runtime.InteropServices.ComTypes;
+using EVDELIX.Advantage.DATools.print;
 
 namespace EVDELIX.Advantage.DATools
 {

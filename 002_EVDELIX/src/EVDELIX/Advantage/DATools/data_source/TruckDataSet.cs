@@ -371,19 +371,17 @@ namespace EVDELIX.Advantage.DATools.data_source
                                     Summary[i] += val;
                                     if (ShowCount == 0)
                                     {
-                                        // This is the average since the last marker. ptCount is
-                                        // reset to 0 when a marker is placed and counted up for
-                                        // each drawn point after it. On the first marker ptCount
-                                        // is 0, so the division by zero yields NaN or infinity
-                                        // here rather than throwing.
-                                        graphInfo += "Avg " + this.template[i].name + "|" + (Summary[i] / Convert.ToDouble(ptCount)).ToString(RoundTo) + " " + this.template[i].units.ToString() + ";";
+                                        // This is the average since the last average. ptCount
+                                        // counts the drawn points summed before this one, so this
+                                        // point makes ptCount + 1.
+                                        graphInfo += "Avg " + this.template[i].name + "|" + (Summary[i] / Convert.ToDouble(ptCount + 1)).ToString(RoundTo) + " " + this.template[i].units.ToString() + ";";
                                         Summary[i] = 0d;
                                     }
                                 }
 
                                 // dont print if we are only printing
                                 // necessary items (ie. not calculated totals per item)
-                                if ((!this.template[i].gMapInclude && !first) || ShowCount != 0)
+                                if (!this.template[i].gMapInclude || ((ShowCount != 0 && !first)))
                                 {
                                     continue;
                                 }
@@ -410,7 +408,6 @@ namespace EVDELIX.Advantage.DATools.data_source
                 {
                     if (ShowCount == 0 || first)
                     {
-                        ptCount = 0;
                         maps.AddMarker(lats[0], lons[0], graphInfo, first);
                         first = false;
                     }
@@ -434,7 +431,8 @@ namespace EVDELIX.Advantage.DATools.data_source
                     }
 
                     ShowCount--;
-                    ptCount++;
+                    // The count starts again after a point that closed an average.
+                    ptCount = (ShowCount == -1) ? 0 : ptCount + 1;
 
                     if (ShowCount == -1)
                         ShowCount = ShowEveryX - 1;
@@ -613,6 +611,33 @@ namespace EVDELIX.Advantage.DATools.data_source
         ///////////////////////////////////////////////
         /// Actions                                 ///
         ///////////////////////////////////////////////
+        /// <summary>
+        /// The points of the current filter as comma-separated lines, after a header line naming
+        /// Timestamp and the template's fields; latitude and longitude lists are joined with '|'.
+        /// </summary>
+        public string[] DumpData()
+        {
+            List<string> lines = new List<string>();
+            string header = "Timestamp";
+            foreach (DataPointTemplate t in this.template)
+                header += "," + t.name;
+            lines.Add(header);
+
+            foreach (C5.KeyValuePair<Int64, List<Object>> item in pointsFiltered)
+            {
+                string line = item.Key.ToString();
+                for (int i = 0; i < this.template.Count; ++i)
+                {
+                    if (this.template[i].type == 4 || this.template[i].type == 5)
+                        line += "," + String.Join("|", (List<Double>)item.Value[i]);
+                    else
+                        line += "," + item.Value[i].ToString();
+                }
+                lines.Add(line);
+            }
+            return lines.ToArray();
+        }
+
         public Boolean isFileOk(String f)
         { 
             return this.files.Contains(f);

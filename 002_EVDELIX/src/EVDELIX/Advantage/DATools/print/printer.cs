@@ -111,36 +111,37 @@ namespace EVDELIX.Advantage.DATools.print
             toPrint.Add(new DSTACK("title1", new object[] { "Averages" }));
             toPrint.Add(new DSTACK("table", new object[] { Pens.Black, Brushes.LightGray, Brushes.LightGray, true, new string[] { "Item", "Value", "Units" } }));
 
-            // process averages
+            // process averages: the summary holds the rates summed over its points; with no
+            // points an average stays zero
 
 
             double gavg = 0;
-            if (s.SummaryMain.ContainsKey("granrate"))
+            if (s.SummaryMain.ContainsKey("granrate") && s.Points > 0)
             {
-                gavg = s.SummaryMain["granrate"];
+                gavg = s.SummaryMain["granrate"] / s.Points;
             }
             toPrint.Add(new DSTACK("row", new object[] {  new string[] { "Granular Rate", gavg.ToString(roundTo), "Lbs/Mi" }, 
                                                              FontStyle.Regular }));
             gavg = 0;
-            if (s.SummaryMain.ContainsKey("pwrate"))
+            if (s.SummaryMain.ContainsKey("pwrate") && s.Points > 0)
             {
-                gavg = s.SummaryMain["pwrate"];
+                gavg = s.SummaryMain["pwrate"] / s.Points;
             }
             toPrint.Add(new DSTACK("row", new object[] {  new string[] { "Pre-Wet Rate", gavg.ToString(roundTo), "Gal/Ton" }, 
                                                              FontStyle.Regular }));
             gavg = 0;
-            if (s.SummaryMain.ContainsKey("aicerate"))
+            if (s.SummaryMain.ContainsKey("aicerate") && s.Points > 0)
             {
-                gavg = s.SummaryMain["aicerate"];
+                gavg = s.SummaryMain["aicerate"] / s.Points;
             }
             toPrint.Add(new DSTACK("row", new object[] {  new string[] { "Anti-Ice Rate", gavg.ToString(roundTo), "Gal/Mi" }, 
                                                              FontStyle.Regular }));
             gavg = 0;
-            if (s.SummaryMain.ContainsKey("miles"))
+            if (s.SummaryMain.ContainsKey("miles") && s.Points > 0)
             {
                 // Average speed is miles over logged hours; for example 30 miles over 1800 points
-                // 2 seconds apart is 3600 seconds, 1 hour, giving 30 MPH. Zero points or zero
-                // spacing gives infinity or NaN.
+                // 2 seconds apart is 3600 seconds, 1 hour, giving 30 MPH. Zero spacing gives
+                // infinity or NaN.
                 gavg = s.SummaryMain["miles"] / ((Convert.ToDouble(s.Points * s.TimeBetweenPoints)) / 3600);
             }
             toPrint.Add(new DSTACK("row", new object[] {  new string[] { "Groundspeed", gavg.ToString(roundTo), "MPH" }, 
