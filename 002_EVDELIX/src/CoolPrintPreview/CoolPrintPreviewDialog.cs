@@ -14,7 +14,35 @@ namespace CoolPrintPreview
         private PageImageList pages = new PageImageList();
         private FlowLayoutPanel view;
 
-        public PrintDocument Document { get; set; }
+        private PrintDocument document;
+
+        /// <summary>
+        /// Setting the document renders its pages, before the dialog shows.
+        /// </summary>
+        public PrintDocument Document
+        {
+            get { return document; }
+            set
+            {
+                document = value;
+                pages.Clear();
+
+                PrintController previous = document.PrintController;
+                PreviewPrintController preview = new PreviewPrintController();
+                document.PrintController = preview;
+                try
+                {
+                    document.Print();
+                }
+                finally
+                {
+                    document.PrintController = previous;
+                }
+
+                foreach (PreviewPageInfo info in preview.GetPreviewPageInfo())
+                    pages.Add(info.Image);
+            }
+        }
 
         public CoolPrintPreviewDialog()
         {
@@ -34,26 +62,9 @@ namespace CoolPrintPreview
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            if (Document == null)
-                return;
-
-            PrintController previous = Document.PrintController;
-            PreviewPrintController preview = new PreviewPrintController();
-            Document.PrintController = preview;
-            try
-            {
-                Document.Print();
-            }
-            finally
-            {
-                Document.PrintController = previous;
-            }
-
-            foreach (PreviewPageInfo info in preview.GetPreviewPageInfo())
-                pages.Add(info.Image);
 
             // Each page fits the dialog's width, keeping its proportions.
-            int width = Math.Max(100, view.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 20);
+            int width = Math.Max(100, this.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 50);
             foreach (Image page in pages)
             {
                 view.Controls.Add(new PictureBox()
