@@ -165,17 +165,24 @@ namespace DATools.Tests
         public void WithTheCacheOffNoCacheFileIsWrittenAndTrucksStayInMemory()
         {
             Rig r = new Rig();
+            r.Import(Rig.Datalog("cached.log", "uid=\"NOC0\" tid=\"53\"", 20, T0));
+            r.Import(Rig.Datalog("nocache2.log", "uid=\"NOC2\" tid=\"51\"", 10, T0));
+            r.Select("Truck #53");
+            r.Select("Truck #51");
             r.tm.SetConfig("n2", 10, 10, false, new List<string>(), new List<string>());
             File.Delete(Rig.CacheDir + "NOC1.dat");
             r.Import(Rig.Datalog("nocache1.log", "uid=\"NOC1\" tid=\"50\"", 30, T0));
-            r.Import(Rig.Datalog("nocache2.log", "uid=\"NOC2\" tid=\"51\"", 10, T0));
             Assert.False(File.Exists(Rig.CacheDir + "NOC1.dat"));
 
             r.Select("Truck #50");
             r.Select("Truck #51");
             r.Select("Truck #50");
             Assert.Equal(30, r.tm.Summary.Points);
-            Assert.False(r.Logged("to cache"));
+            Assert.False(r.Logged("Switched NOC1 to cache"));
+            Assert.False(r.Logged("Switched NOC2 to cache"));
+            // A truck switched to its cache while it was on still reads back.
+            r.Select("Truck #53");
+            Assert.Equal(20, r.tm.Summary.Points);
         }
 
         [Fact]

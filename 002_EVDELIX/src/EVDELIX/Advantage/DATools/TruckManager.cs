@@ -677,9 +677,9 @@ namespace EVDELIX.Advantage.DATools
             this.actionThread = new Thread(() =>
             {
 
-                // A cached truck is reloaded from disk before drawing. If the file is missing, the
-                // worker reports done without drawing.
-                if (useCache && trucks[uid].Cached && !readCache(trucks[uid]))
+                // A cached truck is reloaded from disk before drawing, even when the cache has been
+                // turned off since. If the file is missing, the worker reports done without drawing.
+                if (trucks[uid].Cached && !readCache(trucks[uid]))
                 {
                     StatusMessage("Method=TruckManager::ChangeView, Message=No Cache File, Type=Error");
                     ActionUpdate(0.0, true);
