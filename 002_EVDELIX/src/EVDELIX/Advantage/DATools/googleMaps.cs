@@ -34,7 +34,7 @@ namespace EVDELIX.Advantage.DATools
         // The area shown, set by CenterRoute.
         private double minLat = -60, maxLat = 75, minLon = -170, maxLon = 170;
 
-        private delegate void ClearMapCallback();
+        private delegate void MapCallback();
         private delegate void AddMarkerCallback(double lat, double lon, string info, bool first);
         private delegate void AddLineCallback(List<PointLatLng> points, string name, Color color);
 
@@ -49,7 +49,7 @@ namespace EVDELIX.Advantage.DATools
         {
             if (this.InvokeRequired)
             {
-                this.Invoke(new ClearMapCallback(ClearMap));
+                this.Invoke(new MapCallback(ClearMap));
                 return;
             }
             lines.Clear();
@@ -84,7 +84,7 @@ namespace EVDELIX.Advantage.DATools
         {
             if (this.InvokeRequired)
             {
-                this.Invoke(new ClearMapCallback(CenterRoute));
+                this.Invoke(new MapCallback(CenterRoute));
                 return;
             }
             List<PointLatLng> all = new List<PointLatLng>();

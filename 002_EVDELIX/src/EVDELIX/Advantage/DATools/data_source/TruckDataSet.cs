@@ -431,11 +431,14 @@ namespace EVDELIX.Advantage.DATools.data_source
                     }
 
                     ShowCount--;
-                    // The count starts again after a point that closed an average.
-                    ptCount = (ShowCount == -1) ? 0 : ptCount + 1;
+                    ptCount++;
 
+                    // The count starts again after a point that closed an average.
                     if (ShowCount == -1)
+                    {
                         ShowCount = ShowEveryX - 1;
+                        ptCount = 0;
+                    }
 
                     plow = hasPlowDown;
                 }
