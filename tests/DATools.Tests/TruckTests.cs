@@ -154,11 +154,13 @@ namespace DATools.Tests
             Assert.Equal("Truck #49;Timestamp|12/01/2026 08:01;Total Distance|0.75 mi;Avg Granular Rate|160.00 lbs/mi;Anti-Ice Rate|4.00 gal/mi;Air Temp|28.00 F;", r.map.markers[1].info);
             Assert.Contains("Avg Granular Rate|160.00 lbs/mi;", r.map.markers[2].info);
 
-            // A marker on every point: the first one's average is its own rate.
-            r.tm.SetConfig("n1", 100, 10, true, new List<string>(), new List<string>());
+            // A marker on every point: the first one's average is its own rate. The names left
+            // out of this call leave the bubbles.
+            r.tm.SetConfig("n1", 100, 10, true, new List<string>(), new List<string> { "Granular Rate" });
             r.Run(r.tm.RefreshDataSet);
             Assert.Equal(6, r.map.markers.Count);
-            Assert.Contains("Avg Granular Rate|160.0 lbs/mi;", r.map.markers[0].info);
+            Assert.Equal("Truck #49;Timestamp|12/01/2026 08:00;Avg Granular Rate|160.0 lbs/mi;", r.map.markers[0].info);
+            Assert.DoesNotContain("Total Distance", r.map.markers[1].info);
         }
 
         [Fact]

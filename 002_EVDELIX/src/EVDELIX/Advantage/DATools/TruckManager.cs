@@ -126,12 +126,11 @@ namespace EVDELIX.Advantage.DATools
            this.fileChunkSize = fileSize;
            this.useCache = cache;
 
-           // These flags are only ever set to true here. Removing a name from show or avg does not
-           // clear a flag set by an earlier call.
+           // The flags follow the lists: a name left out of show or avg clears its flag.
            foreach (DataPointTemplate p in TemplateData)
            {
-               if (show.Contains(p.name)) p.gMapInclude = true;
-               if (avg.Contains(p.name)) p.gMapTotal = true;
+               p.gMapInclude = show.Contains(p.name);
+               p.gMapTotal = avg.Contains(p.name);
            }
 
            // Every loaded truck is re-templated so the new flags take effect without reloading
