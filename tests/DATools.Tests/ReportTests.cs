@@ -52,6 +52,8 @@ namespace DATools.Tests
             List<DSTACK> report = (List<DSTACK>)typeof(printer).GetField("toPrint", Private).GetValue(p);
             FieldInfo index = typeof(printer).GetField("index", Private);
             p.initReport(new SummaryData(), new Bitmap(400, 2000), "n2");
+            // A second picture as tall as a page follows the first.
+            report.Add(new DSTACK("imageBitmap", new object[] { new Bitmap(400, 2000) }));
 
             typeof(printer).GetMethod("printer_BeginPrint", Private).Invoke(p, new object[] { null, new PrintEventArgs() });
             Rectangle page = new Rectangle(0, 0, 600, 320);
@@ -75,8 +77,8 @@ namespace DATools.Tests
             Assert.Equal(report.Count, (int)index.GetValue(p));
             Assert.Equal(pageStarts.Count, p.pageNumber);
             Assert.Contains(pageStarts, i => report[i].command == "row");
-            // The picture too tall for what is left moves whole onto a page of its own.
-            Assert.Equal(report.Count - 1, pageStarts.Last());
+            // Each picture too tall for what is left moves whole onto a page of its own.
+            Assert.Equal(new[] { report.Count - 2, report.Count - 1 }, pageStarts.Skip(pageStarts.Count - 2));
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using EVDELIX.Advantage.DATools;
@@ -56,8 +57,17 @@ namespace DATools.Tests
         public void ChoosingATruckDrawsItsRouteMarkersDatesAndSums()
         {
             Rig r = new Rig();
-            r.Import(Rig.Datalog("view.log", "uid=\"VIEW1\" tid=\"43\"", 30, T0));
-            r.Select("Truck #43");
+            // The dates read month first under a day-first culture too.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("en-GB");
+            try
+            {
+                r.Import(Rig.Datalog("view.log", "uid=\"VIEW1\" tid=\"43\"", 30, T0));
+                r.Select("Truck #43");
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
 
             // The plow is down for points 8-15 and 24-29: four lines, blue and red in turn.
             Assert.Equal(new[] { 0x660000FF, 0x66FF0000, 0x660000FF, 0x66FF0000 }, r.map.lines.Select(l => l.color.ToArgb()));

@@ -43,6 +43,13 @@ namespace DATools.Tests
             r.Select("Truck #61");
             Assert.Equal(30, r.tm.Summary.Points);
             Assert.False(r.Logged("No Cache File"));
+
+            // A save that can't read a truck back from its cache leaves the workspace as it was.
+            byte[] saved = File.ReadAllBytes(ws);
+            File.Delete(Rig.CacheDir + "WS2.dat");
+            r.Run(() => r.tm.SaveWorkspace(ws));
+            Assert.True(r.Logged("No Cache File"));
+            Assert.Equal(saved, File.ReadAllBytes(ws));
         }
 
         [Fact]

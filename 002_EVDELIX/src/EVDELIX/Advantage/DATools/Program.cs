@@ -36,9 +36,9 @@ namespace EVDELIX.Advantage.DATools
                                   err.send(ex.UnhandledException.Message, ex.UnhandledException.StackTrace);
 
                               }catch (Exception e){
-                                  // The second argument is used as a format argument, not as a
-                                  // caption, so it never appears in the console output.
-                                  Console.WriteLine ("Error: " + e.Message.ToString (), "Could not send Error Report");
+                                  // The message goes in as a format argument, so braces in it
+                                  // print as they are; the caption is not printed.
+                                  Console.WriteLine ("Error: {0}", e.Message.ToString (), "Could not send Error Report");
                                   
                                   MessageBox.Show("Error: " + e.Message.ToString(), "Could not send Error Report", MessageBoxButtons.OK, MessageBoxIcon.Error);
 

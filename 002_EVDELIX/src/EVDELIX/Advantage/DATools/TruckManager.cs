@@ -149,13 +149,16 @@ namespace EVDELIX.Advantage.DATools
             if (activeUID == "-1")
                 return;
 
+            // The truck is taken now, so a later delete or change of the active truck cannot
+            // fail the lookup on the worker.
+            TruckDataSet truck = trucks[activeUID];
             this.actionThread = new Thread(() =>
             {
                 StatusMessage("Timer");
                 googleMap.ClearMap();
-                trucks[activeUID].RoundTo = roundTo;
-                trucks[activeUID].ProcessData(maxMapPoints, ref googleMap, ref Summary);
-                StatusMessage("Method=TruckManager::RefreshDataSet, Message=Map Layer Updated for " + activeUID + ", Type=Notice");
+                truck.RoundTo = roundTo;
+                truck.ProcessData(maxMapPoints, ref googleMap, ref Summary);
+                StatusMessage("Method=TruckManager::RefreshDataSet, Message=Map Layer Updated for " + truck.uid + ", Type=Notice");
                 googleMap.CenterRoute();
                 UpdateSummary();
 
@@ -352,6 +355,19 @@ namespace EVDELIX.Advantage.DATools
 
             this.actionThread = new Thread(() =>
             {
+                // A cached truck holds only part of its data in memory, so it is reloaded from its
+                // cache file before the workspace file is opened. A missing cache file aborts the
+                // save and leaves an existing workspace file as it was.
+                foreach (TruckDataSet truck in this.trucks.Values)
+                {
+                    if (truck.Cached && !readCache(truck))
+                    {
+                        StatusMessage("Method=TruckManager::SaveWorkspace, Message=No Cache File, Type=Error");
+                        ActionUpdate(0.0, true);
+                        return;
+                    }
+                }
+
                 using (var fs = new FileStream(project, FileMode.Create, FileAccess.ReadWrite))
                 {
                     BinaryWriter bw = new BinaryWriter(fs);
@@ -359,18 +375,6 @@ namespace EVDELIX.Advantage.DATools
 
                     foreach (TruckDataSet truck in this.trucks.Values)
                     {
-                        // A cached truck holds only part of its data in memory, so it is reloaded
-                        // from its cache file before serializing. Otherwise the workspace would
-                        // miss its records.
-                        // A missing cache file aborts the whole save, leaving a partly written
-                        // workspace file behind.
-                        if (truck.Cached && !readCache(truck))
-                        {
-                            StatusMessage("Method=TruckManager::SaveWorkspace, Message=No Cache File, Type=Error");
-                            ActionUpdate(0.0, true);
-                            return;
-                        }
-
                         truck.Serialize(ref bw);
 
                         ActionUpdate(inc, false);
@@ -391,8 +395,8 @@ namespace EVDELIX.Advantage.DATools
         public void FileAdd(string filename, bool update)
         {
 
-            // The extension check is case-sensitive, so ".LOG" is rejected.
-            if (Path.GetExtension(filename) != ".log")
+            // The extension check ignores case, so ".LOG" is taken too.
+            if (!Path.GetExtension(filename).Equals(".log", StringComparison.OrdinalIgnoreCase))
             {
                 StatusMessage("Method=TruckManager::FileAdd, Message=Unsupported datalog type, Type=Error");
                 ActionUpdate(0.0, true);
@@ -715,11 +719,11 @@ namespace EVDELIX.Advantage.DATools
                 return DateTime.Now;
 
             // The input is read as yyyyMMddHHmm..., and seconds are dropped. For example,
-            // "20140305123000" becomes "03/05/2014 12:30". That string is parsed with
-            // Convert.ToDateTime, so its month/day order follows the current culture.
+            // "20140305123000" becomes "03/05/2014 12:30". That string is parsed month first
+            // whatever the current culture.
             string datetime = timeStamp.Substring(4, 2) + "/" + timeStamp.Substring(6, 2) + "/" + timeStamp.Substring(0, 4) + " " + timeStamp.Substring(8, 2) + ":" + timeStamp.Substring(10, 2);
 
-            return Convert.ToDateTime(datetime);
+            return Convert.ToDateTime(datetime, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         // Reads a truck back from its cache file; false when there is none.

@@ -113,9 +113,7 @@ namespace EVDELIX.Advantage.DATools
 
         public void newRow()
         {//call when you want to get to a new line.
-            // Only the vertical position is reset, and it goes to the top margin, not down one
-            // line.
-            this.dimensions.curY = (int)m.top;
+            StringNewline();
         }
 
         public void newPage()
@@ -224,11 +222,9 @@ namespace EVDELIX.Advantage.DATools
         public bool drawString(string text, FontStyle f)
         {//draw computed secondary text element
 
-            Font tempF = regular.f;
             // A fresh font is built only to apply the requested style to the regular family and
-            // size.
-            tempF = new Font(regular.f.FontFamily, regular.f.Size, f, GraphicsUnit.Point, 0);
-
+            // size, and released once the text is drawn.
+            using (Font tempF = new Font(regular.f.FontFamily, regular.f.Size, f, GraphicsUnit.Point, 0))
             {
 
                 int neededH = calculateTextHeight(text, tempF);
@@ -291,10 +287,12 @@ namespace EVDELIX.Advantage.DATools
                 if (this.needsNewPage(needed))
                 {
                     TableEven = false;
+                    tempF.Dispose();
                     return false;
                 }
                 // Header cells are always drawn with even set, so they are always filled.
                 drawRowSub(table.text, tempF, table.HeaderFill, true, needed);
+                tempF.Dispose();
                 return true;
             }
         }
@@ -313,8 +311,8 @@ namespace EVDELIX.Advantage.DATools
                 g.DrawRectangle(table.TableBorder, new Rectangle(dimensions.curX, dimensions.curY, table.ColsWidth, needed));//draw cell
                 if (even)
                 {
-                    // Striped rows use the header brush, not the data brush.
-                    g.FillRectangle(table.HeaderFill, new Rectangle(dimensions.curX + 1, dimensions.curY + 1, table.ColsWidth - 2, needed - 2));
+                    // The header passes its brush, striped rows the data brush.
+                    g.FillRectangle(b, new Rectangle(dimensions.curX + 1, dimensions.curY + 1, table.ColsWidth - 2, needed - 2));
                 }
 
                 string[] items = text[i].Split(' ');
@@ -384,10 +382,12 @@ namespace EVDELIX.Advantage.DATools
                     TableEven = false;
                     // Makes the retry on the next page draw the header again first.
                     NewPage = true;
+                    tempF.Dispose();
                     return false;
                 }
-                drawRowSub(text, tempF, regular.b, TableEven, needed);
-                // Alternates shading between rows of one table.
+                drawRowSub(text, tempF, table.DataFill, TableEven && table.evenOdd, needed);
+                tempF.Dispose();
+                // Alternates shading between rows of one table, when the table is striped.
                 TableEven = !TableEven;
                 return true;
             }
@@ -479,13 +479,14 @@ namespace EVDELIX.Advantage.DATools
             }
 
             // A page break is taken only once per image; on the retry NewPage is already set and
-            // the image is drawn even if it still does not fit.
-            if (this.needsNewPage(maxHeight) && !NewPage && !NewPage)
+            // the image is drawn even if it still does not fit. Drawing it clears the flag.
+            if (this.needsNewPage(maxHeight) && !NewPage)
                 {
                 NewPage = true;
 
                     return false;
                 }
+            NewPage = false;
  
             g.DrawImage(img, dimensions.curX, dimensions.curY, maxWidth, maxHeight);
             dimensions.curY += maxHeight;
@@ -529,7 +530,8 @@ namespace EVDELIX.Advantage.DATools
                 g.ReleaseHdc(hdc);
             }
 
-            return this.drawImage(bmp);
+            using (bmp)
+                return this.drawImage(bmp);
         }
 
         /*

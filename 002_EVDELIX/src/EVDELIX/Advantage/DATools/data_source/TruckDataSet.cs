@@ -558,10 +558,8 @@ namespace EVDELIX.Advantage.DATools.data_source
                             tmp = new List<Double>();
                             foreach (string s in dat)
                             {
-                                // Parts of two characters or fewer are dropped, including the
-                                // empty piece after the trailing ';'. Coordinates that short, such
-                                // as "0" or "45", are therefore lost too.
-                                if (s.Length > 2)
+                                // Only the empty piece after the trailing ';' is dropped.
+                                if (s != "")
                                 {
                                     ((List<Double>)tmp).Add(Convert.ToDouble(s.Trim()));
                                 }
@@ -572,7 +570,7 @@ namespace EVDELIX.Advantage.DATools.data_source
                             tmp = new List<Double>();
                             foreach (string s in dat1)
                             {
-                                if (s.Length > 2)
+                                if (s != "")
                                 {
                                     ((List<Double>)tmp).Add(Convert.ToDouble(s.Trim()));
                                 }

@@ -80,7 +80,7 @@ namespace EVDELIX.Advantage.DATools.print
 
         public void newRow()
         {
-            dimensions.curY = (int)m.top;
+            StringNewline();
         }
         public void newPage()
         {
@@ -159,9 +159,13 @@ namespace EVDELIX.Advantage.DATools.print
             F = new Font(regular.f.FontFamily, regular.f.Size, f, GraphicsUnit.Point, ((byte)(0)));
             int needed = calculateTextHeight(text, F) * rowsNeeded(text, F);
             if (needsNewPage(needed))
+            {
+                F.Dispose();
                 return false;
+            }
             TableEven = false;
             drawStringML(text, F);
+            F.Dispose();
             return true;
         }
 
@@ -201,9 +205,11 @@ namespace EVDELIX.Advantage.DATools.print
             if (needsNewPage(needed))
             {
                 TableEven = false;
+                F.Dispose();
                 return false;
             }
             drawRowSub(table.text, F, table.HeaderFill, true, needed);
+            F.Dispose();
             return true;
         }
         private void drawRowSub(String [] text, Font f, Brush b, Boolean even, int needed)
@@ -217,7 +223,7 @@ namespace EVDELIX.Advantage.DATools.print
                 }
                 g.DrawRectangle(table.TableBorder, new Rectangle(dimensions.curX, dimensions.curY, table.ColsWidth, needed));
                 if (even)
-                    g.FillRectangle(table.HeaderFill, new Rectangle(dimensions.curX + 1, dimensions.curY + 1, table.ColsWidth - 2, needed - 2));
+                    g.FillRectangle(b, new Rectangle(dimensions.curX + 1, dimensions.curY + 1, table.ColsWidth - 2, needed - 2));
 
                 String [] x = text[i].Split(' ');
                 int xw = dimensions.curY + 5;
@@ -275,11 +281,13 @@ namespace EVDELIX.Advantage.DATools.print
             {
                 TableEven = false;
                 NewPage = true;
+                F.Dispose();
                 return false;
             }
-            drawRowSub(text, F, regular.b, TableEven, needed);
-            // Alternates the banding flag so every other data row gets the fill; drawString and a
-            // page break reset it to false.
+            drawRowSub(text, F, table.DataFill, TableEven && table.evenOdd, needed);
+            F.Dispose();
+            // Alternates the banding flag so every other data row of a striped table gets the data
+            // fill; drawString and a page break reset it to false.
             TableEven = (TableEven == true ? false : true);
             return true;
         }
@@ -350,12 +358,13 @@ namespace EVDELIX.Advantage.DATools.print
             // needsNewPage on an empty page still lets it fit.
             y = img.Size.Height <= (dimensions.maxY - (int)m.top - (int)m.bot- dimensions.footer) ? img.Size.Height : (dimensions.maxY - (int)m.top - (int)m.bot - dimensions.footer - 1);
             // While NewPage is already set, the image is drawn even if it overflows, which keeps a
-            // too-tall image from causing page breaks forever.
+            // too-tall image from causing page breaks forever; drawing it clears the flag.
             if (needsNewPage(y) && !NewPage)
             {
                 NewPage = true;
                 return false;
             }
+            NewPage = false;
             g.DrawImage(img, dimensions.curX, dimensions.curY, x, y);
             dimensions.curY += y;
             return true;
@@ -395,7 +404,8 @@ namespace EVDELIX.Advantage.DATools.print
                     gs.Dispose();
             }
 
-            return drawImage(bitmap);
+            using (bitmap)
+                return drawImage(bitmap);
         }
 
         private void drawFooter()
