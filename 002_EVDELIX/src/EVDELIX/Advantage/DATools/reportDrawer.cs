@@ -260,8 +260,7 @@ namespace EVDELIX.Advantage.DATools
         public bool drawTableCols()
         {//draw table columns
 
-            Font tempF = regular.f;
-            tempF = new Font(regular.f.FontFamily, regular.f.Size, FontStyle.Bold, GraphicsUnit.Point, 0);
+            Font tempF = new Font(regular.f.FontFamily, regular.f.Size, FontStyle.Bold, GraphicsUnit.Point, 0);
 
             int rowsNeeded = 0;
 
@@ -356,8 +355,7 @@ namespace EVDELIX.Advantage.DATools
             }
             
             
-            Font tempF = regular.f;
-            tempF = new Font(regular.f.FontFamily, regular.f.Size, f, GraphicsUnit.Point, 0);
+            Font tempF = new Font(regular.f.FontFamily, regular.f.Size, f, GraphicsUnit.Point, 0);
 
 
             int rowsNeeded = 0;

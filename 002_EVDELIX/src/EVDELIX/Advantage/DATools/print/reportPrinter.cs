@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Printing;
+using System.Runtime.InteropServices.ComTypes;
 using System.Windows.Forms;
 
 namespace EVDELIX.Advantage.DATools.print
@@ -53,11 +54,11 @@ namespace EVDELIX.Advantage.DATools.print
 
         public void initFonts(String fontName, float baseSize)
         {
-            regular = new RFONT(new Font(fontName, baseSize, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0))));
-            footer = new RFONT(new Font(fontName, baseSize-2, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0))));
-            title = new RFONT(new Font(fontName, baseSize+15, FontStyle.Bold, GraphicsUnit.Point, ((byte)(0))));
-            title1 = new RFONT(new Font(fontName, baseSize + 8, FontStyle.Bold, GraphicsUnit.Point, ((byte)(0))));
-            title2 = new RFONT(new Font(fontName, baseSize + 8, FontStyle.Underline, GraphicsUnit.Point, ((byte)(0))));
+            regular = new RFONT(new Font(fontName, baseSize, FontStyle.Regular, GraphicsUnit.Point, 0));
+            footer = new RFONT(new Font(fontName, baseSize-2, FontStyle.Regular, GraphicsUnit.Point, 0));
+            title = new RFONT(new Font(fontName, baseSize+15, FontStyle.Bold, GraphicsUnit.Point, 0));
+            title1 = new RFONT(new Font(fontName, baseSize + 8, FontStyle.Bold, GraphicsUnit.Point, 0));
+            title2 = new RFONT(new Font(fontName, baseSize + 8, FontStyle.Underline, GraphicsUnit.Point, 0));
         }
 
         public void initPadding(int r, int f, int t, int t1, int t2) 
@@ -155,17 +156,16 @@ namespace EVDELIX.Advantage.DATools.print
 
         public Boolean drawString(String text, FontStyle f) 
         {
-            Font F = regular.f;
-            F = new Font(regular.f.FontFamily, regular.f.Size, f, GraphicsUnit.Point, ((byte)(0)));
-            int needed = calculateTextHeight(text, F) * rowsNeeded(text, F);
+            Font tempF = new Font(regular.f.FontFamily, regular.f.Size, f, GraphicsUnit.Point, 0);
+            int needed = calculateTextHeight(text, tempF) * rowsNeeded(text, tempF);
             if (needsNewPage(needed))
             {
-                F.Dispose();
+                tempF.Dispose();
                 return false;
             }
             TableEven = false;
-            drawStringML(text, F);
-            F.Dispose();
+            drawStringML(text, tempF);
+            tempF.Dispose();
             return true;
         }
 
@@ -176,8 +176,8 @@ namespace EVDELIX.Advantage.DATools.print
             table.DataFill = fillData;
             table.evenOdd = evenOdd;
             table.Cols = text.Length;
-            // Integer division happens before Math.Floor, so the result is already truncated; an
-            // empty header array divides by zero here.
+            // The margins are floats, so the width is divided with its fraction and Math.Floor
+            // cuts it to whole pixels.
             table.ColsWidth = (int)(Math.Floor((double)((dimensions.maxX - m.left - m.right) / table.Cols)));
             table.text = text;
             return drawTableCols();
@@ -185,31 +185,30 @@ namespace EVDELIX.Advantage.DATools.print
 
         public Boolean drawTableCols()
         {
-            Font F = regular.f;
-            F = new Font(regular.f.FontFamily, regular.f.Size, FontStyle.Bold, GraphicsUnit.Point, ((byte)(0)));
-            int mx = 0, x;
-            foreach (String s in table.text)
+            Font tempF = new Font(regular.f.FontFamily, regular.f.Size, FontStyle.Bold, GraphicsUnit.Point, 0);
+            int rowsNeeded = 0, neededRows;
+            foreach (String t in table.text)
             {
-                SizeF sf = g.MeasureString(s, F);
+                SizeF sizeNeeded = g.MeasureString(t, tempF);
                 // Estimated wrapped line count for one cell: text width plus 6 units of padding
                 // over the column width, rounded up, e.g. width 250 in 120-wide columns gives
                 // ceil(256/120) = 3 lines.
-                x = ((int)Math.Ceiling((double)(sf.Width + 6) / table.ColsWidth));
-                if (x > mx) mx = x;
+                neededRows = ((int)Math.Ceiling((double)(sizeNeeded.Width + 6) / table.ColsWidth));
+                if (neededRows > rowsNeeded) rowsNeeded = neededRows;
             }
             // Row height covers the tallest cell's lines plus 6 units of padding, e.g. 3 lines of
             // 14 units gives 48.
-            int needed = mx * (int)(g.MeasureString("AAA", F).Height) + 6;
+            int needed = rowsNeeded * (int)(g.MeasureString("AAA", tempF).Height) + 6;
             
 
             if (needsNewPage(needed))
             {
                 TableEven = false;
-                F.Dispose();
+                tempF.Dispose();
                 return false;
             }
-            drawRowSub(table.text, F, table.HeaderFill, true, needed);
-            F.Dispose();
+            drawRowSub(table.text, tempF, table.HeaderFill, true, needed);
+            tempF.Dispose();
             return true;
         }
         private void drawRowSub(String [] text, Font f, Brush b, Boolean even, int needed)
@@ -225,30 +224,30 @@ namespace EVDELIX.Advantage.DATools.print
                 if (even)
                     g.FillRectangle(b, new Rectangle(dimensions.curX + 1, dimensions.curY + 1, table.ColsWidth - 2, needed - 2));
 
-                String [] x = text[i].Split(' ');
-                int xw = dimensions.curY + 5;
-                String xT = "";
-                String xT1;
-                foreach (String b1 in x)
+                String [] items = text[i].Split(' ');
+                int textY = dimensions.curY + 5;
+                String linetext = "";
+                String templinetext;
+                foreach (String item in items)
                 {
-                    xT1 = xT + b1 + " ";
-                    SizeF sf1 = g.MeasureString(xT1, f);
+                    templinetext = linetext + item + " ";
+                    SizeF templinetextsize = g.MeasureString(templinetext, f);
                     // Wraps before a word would reach the column width less 3 units of padding on
                     // each side; a single word wider than the cell still goes out on one line and
                     // can overflow the border.
-                    if ((int)(sf1.Width) >= table.ColsWidth - 6)
+                    if ((int)(templinetextsize.Width) >= table.ColsWidth - 6)
                     {
                         // Header and data text both use the regular brush; only the fill brush
                         // varies.
-                        g.DrawString(xT, f, regular.b, new Point(dimensions.curX+3, xw));
-                        xw += (int)g.MeasureString(xT, f).Height;
-                        xT = "";
+                        g.DrawString(linetext, f, regular.b, new Point(dimensions.curX+3, textY));
+                        textY += (int)g.MeasureString(linetext, f).Height;
+                        linetext = "";
                     }
-                    xT = xT + b1 + " ";
+                    linetext = linetext + item + " ";
                 }
-                if (xT != "")
+                if (linetext != "")
                 {
-                    g.DrawString(xT, f, regular.b, new Point(dimensions.curX+3, xw));
+                    g.DrawString(linetext, f, regular.b, new Point(dimensions.curX+3, textY));
                 }
  
             }
@@ -266,29 +265,28 @@ namespace EVDELIX.Advantage.DATools.print
                 NewPage = false;
                 drawTableCols();
             }
-            Font F = regular.f;
-            F = new Font(regular.f.FontFamily, regular.f.Size, f, GraphicsUnit.Point, ((byte)(0)));
-            int mx = 0, x;
-            foreach (String s in text)
+            Font tempF = new Font(regular.f.FontFamily, regular.f.Size, f, GraphicsUnit.Point, 0);
+            int rowsNeeded = 0, neededRows;
+            foreach (String t in text)
             {
-                SizeF sf = g.MeasureString(s, F);
-                x = ((int)Math.Ceiling((double)(sf.Width + 6) / table.ColsWidth));
-                if (x > mx) mx = x;
+                SizeF sizeNeeded = g.MeasureString(t, tempF);
+                neededRows = ((int)Math.Ceiling((double)(sizeNeeded.Width + 6) / table.ColsWidth));
+                if (neededRows > rowsNeeded) rowsNeeded = neededRows;
             }
-            int needed = mx *  (int)(g.MeasureString("AAA", F).Height) + 6;
+            int needed = rowsNeeded *  (int)(g.MeasureString("AAA", tempF).Height) + 6;
 
             if (needsNewPage(needed))
             {
                 TableEven = false;
                 NewPage = true;
-                F.Dispose();
+                tempF.Dispose();
                 return false;
             }
-            drawRowSub(text, F, table.DataFill, TableEven && table.evenOdd, needed);
-            F.Dispose();
+            drawRowSub(text, tempF, table.DataFill, TableEven && table.evenOdd, needed);
+            tempF.Dispose();
             // Alternates the banding flag so every other data row of a striped table gets the data
             // fill; drawString and a page break reset it to false.
-            TableEven = (TableEven == true ? false : true);
+            TableEven = !TableEven;
             return true;
         }
 
@@ -296,52 +294,52 @@ namespace EVDELIX.Advantage.DATools.print
         
         private void drawStringML(String t, Font f)
         {
-            String[] text = t.Split(' ');
-            String Ttext = "";
-            String TtextW = "";
-            foreach (String g1 in text)
+            String[] al = t.Split(' ');
+            String tl = "";
+            String temp = "";
+            foreach (String item in al)
             {
-                TtextW = Ttext + g1 + " ";
+                temp = tl + item + " ";
                 // Wraps when the accumulated words plus the next one would pass the right margin,
                 // measured from the current x position.
-                if ((dimensions.curX + (int)g.MeasureString(TtextW, f).Width) > (dimensions.maxX - m.right))
+                if ((dimensions.curX + (int)g.MeasureString(temp, f).Width) > (dimensions.maxX - m.right))
                 {
-                    g.DrawString(Ttext, f, regular.b, new Point(dimensions.curX, dimensions.curY));
-                    Ttext = "";
+                    g.DrawString(tl, f, regular.b, new Point(dimensions.curX, dimensions.curY));
+                    tl = "";
                     dimensions.curX = (int)m.left;
                     // Advances by the height of the word that caused the break, which matches the
                     // line height for a single font.
-                    dimensions.curY += (int)g.MeasureString(g1, f).Height;
+                    dimensions.curY += (int)g.MeasureString(item, f).Height;
                 }
-                Ttext = Ttext + g1 + " ";
+                tl = tl + item + " ";
             }
-            if (Ttext != "")
+            if (tl != "")
             {
-                g.DrawString(Ttext, f, regular.b, new Point(dimensions.curX, dimensions.curY));
+                g.DrawString(tl, f, regular.b, new Point(dimensions.curX, dimensions.curY));
                 // Leaves the cursor after the last fragment on the same line so following text can
                 // continue inline.
-                dimensions.curX += (int)g.MeasureString(Ttext, f).Width;
+                dimensions.curX += (int)g.MeasureString(tl, f).Width;
             }
         }
 
         private int rowsNeeded(String t, Font f)
         {
             int rows = 1;
-            String[] text = t.Split(' ');
-            int sz = 0;
-            int cX = dimensions.curX;
-            int cY = dimensions.curY;
-            foreach (String g1 in text)
+            String[] al = t.Split(' ');
+            int taken = 0;
+            int curX = dimensions.curX;
+            int curY = dimensions.curY;
+            foreach (String item in al)
             {
-                SizeF sf = g.MeasureString(g1, f);
-                sz = (int)sf.Width;
-                cX += sz;
+                SizeF p = g.MeasureString(item, f);
+                taken = (int)p.Width;
+                curX += taken;
                 // Estimate only: word widths are summed without spaces, so it can give fewer rows
                 // than drawStringML actually draws.
-                if (cX > (dimensions.maxX - m.right))
+                if (curX > (dimensions.maxX - m.right))
                 {
-                    cX = (int)m.left;
-                    cY += (int)g.MeasureString(g1, f).Height;
+                    curX = (int)m.left;
+                    curY += (int)g.MeasureString(item, f).Height;
                     rows++;
                 }
             }
@@ -385,14 +383,14 @@ namespace EVDELIX.Advantage.DATools.print
 
             Rectangle r = bounds;
             Bitmap bitmap = new Bitmap(r.Width, r.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            IViewObject z = b.Document.DomDocument as IViewObject;
+            IViewObject iViewObject = b.Document.DomDocument as IViewObject;
             Graphics gs = Graphics.FromImage(bitmap);
             try
             {
                 IntPtr hdc = gs.GetHdc();
                 // Renders the loaded document straight into the bitmap's device context; the DC
                 // must be released before the Graphics is disposed.
-                z.Draw(1, -1, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero,
+                iViewObject.Draw((uint)DVASPECT.DVASPECT_CONTENT, -1, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero,
                     hdc, ref r, ref bounds, IntPtr.Zero, 0);
                 gs.ReleaseHdc(hdc);
 
@@ -426,10 +424,10 @@ namespace EVDELIX.Advantage.DATools.print
             // Overflow check against the printable bottom edge minus any reserved footer; on
             // overflow the footer is drawn at once, so callers must start a new page after a false
             // return.
-            Boolean x = ((dimensions.curY + neededHeight) > ((dimensions.maxY - m.bot) - dimensions.footer));
-            if (x)
+            Boolean needsNewPage = ((dimensions.curY + neededHeight) > ((dimensions.maxY - m.bot) - dimensions.footer));
+            if (needsNewPage)
                 finalizeDocument();
-            return x;
+            return needsNewPage;
         }
 
     }
