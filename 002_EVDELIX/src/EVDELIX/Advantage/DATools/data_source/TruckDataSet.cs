@@ -47,9 +47,9 @@ namespace EVDELIX.Advantage.DATools.data_source
         /// Constructor                             ///
         ///////////////////////////////////////////////
 
-        public TruckDataSet(String i, String tid, String ts)
+        public TruckDataSet(String uid, String tid, String ts)
         {
-            this.uid = i;
+            this.uid = uid;
             this.truckId = tid;
             this.description = "Truck #" + tid;
             this.files = new List<string>();
@@ -124,7 +124,7 @@ namespace EVDELIX.Advantage.DATools.data_source
 
             // Each line adds an equal share so that a full pass reports about 100 in total. Empty
             // input makes this infinity, but then the loop never runs.
-            double tick = 100.0 / (double)data.Length;
+            double tick = 100.0 / data.Length;
             Int64 timestamp = 0;
 
             foreach (string line in data)
@@ -214,9 +214,9 @@ namespace EVDELIX.Advantage.DATools.data_source
             // point is also marked, through the first flag.
             int ShowCount = ShowEveryX - 1;
             // used to draw the lines
-            List<List<PointLatLng>> hasPlow = new List<List<PointLatLng>>();
-            hasPlow.Add(new List<PointLatLng>());
-            int hasPlowi = 0;
+            List<List<PointLatLng>> segments = new List<List<PointLatLng>>();
+            segments.Add(new List<PointLatLng>());
+            int segmentIndex = 0;
             bool plow = false;
 
             string graphInfo;
@@ -418,15 +418,15 @@ namespace EVDELIX.Advantage.DATools.data_source
                     // are not joined on the map.
                     if (hasPlowDown != plow)
                     {
-                        hasPlow.Add(new List<PointLatLng>());
-                        hasPlowi++;
+                        segments.Add(new List<PointLatLng>());
+                        segmentIndex++;
                     }
 
                     for (int i = 0; i < lats.Count; ++i)
                     {
                         if (lats[i] != 0 && lons[i] != 0)
                         {
-                            hasPlow[hasPlowi].Add(new PointLatLng(lats[i], lons[i]));
+                            segments[segmentIndex].Add(new PointLatLng(lats[i], lons[i]));
                         }
                     }
 
@@ -449,7 +449,7 @@ namespace EVDELIX.Advantage.DATools.data_source
             // Segments alternate colour on the assumption that the first one is plow-up and each
             // later one flips state. That assumption matches the split above, which opens a new
             // list on every change of plow state.
-            foreach (List<PointLatLng> point in hasPlow)
+            foreach (List<PointLatLng> point in segments)
             {
                 if (!plow)
                     maps.AddLine(point, "Truck #" + this.truckId, Color.FromArgb(Convert.ToInt32("660000FF", 16)));
@@ -494,8 +494,7 @@ namespace EVDELIX.Advantage.DATools.data_source
                         str = "";
                         foreach (Double j in tmp)
                         {
-                            double i = (Double)j;
-                            str += i.ToString() + ";";
+                            str += j.ToString() + ";";
                         }
                         writer.Write(str);
                     }
@@ -529,7 +528,7 @@ namespace EVDELIX.Advantage.DATools.data_source
             Int64 tstmp;
             Object tmp;
             string str;
-            int pts = reader.ReadInt32();
+            int nameCount = reader.ReadInt32();
             this.MinDate = -1;
             this.MaxDate = -1;
             for (int i = 0; i < this.SortCount; ++i)
@@ -591,7 +590,7 @@ namespace EVDELIX.Advantage.DATools.data_source
 
             }
 
-            for (int i = 0; i < pts; ++i)
+            for (int i = 0; i < nameCount; ++i)
             {
                 String first = reader.ReadString();
                 String second = reader.ReadString();
