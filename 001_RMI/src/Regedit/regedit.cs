@@ -47,7 +47,7 @@ namespace RMI.Regedit
             }
         }
 
-        private void openKey(RegistryKey key, string s, string regkey, bool writeable)
+        private void openKey(RegistryKey key, string hiveName, string regkey, bool writeable)
         {
             if (writeable == true)
             {

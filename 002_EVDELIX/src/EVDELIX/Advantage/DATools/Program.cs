@@ -57,7 +57,7 @@ namespace EVDELIX.Advantage.DATools
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            MainForm MainFormL;
+            MainForm mainForm;
 
             // An optional first command-line argument goes to the main form; without one it gets
             // null.
@@ -65,13 +65,13 @@ namespace EVDELIX.Advantage.DATools
             {
                 // The same error sender used by the crash dialog is passed by reference to the
                 // main form.
-                MainFormL = new MainForm(args[0],ref (err));
+                mainForm = new MainForm(args[0],ref (err));
             }
             else
             {
-                MainFormL = new MainForm(null, ref(err));
+                mainForm = new MainForm(null, ref(err));
             }
-            Application.Run(MainFormL);
+            Application.Run(mainForm);
         }
 
     }

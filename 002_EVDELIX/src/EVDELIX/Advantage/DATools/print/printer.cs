@@ -231,11 +231,11 @@ namespace EVDELIX.Advantage.DATools.print
 
         public void printPreview()
         {
-            using (CoolPrintPreview.CoolPrintPreviewDialog printPreviewDialog1 = new CoolPrintPreview.CoolPrintPreviewDialog())
+            using (CoolPrintPreview.CoolPrintPreviewDialog printPreviewDialog = new CoolPrintPreview.CoolPrintPreviewDialog())
             {
-                printPreviewDialog1.Document = docPrinter;
-                printPreviewDialog1.Size = new Size(800, 600);
-                printPreviewDialog1.ShowDialog();
+                printPreviewDialog.Document = docPrinter;
+                printPreviewDialog.Size = new Size(800, 600);
+                printPreviewDialog.ShowDialog();
             }
         }
 
